@@ -45,7 +45,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Data
 
         public Message[] QueryBy(IDictionary<string, string> predicates, bool includeSuccess, bool includeError, string metadataKey, string metadataValue)
         {
-            Query query = null;
+            BsonExpression query = null;
             // With both flags set there is no status filter. Otherwise IsError must equal
             // includeError, so both flags false yields success messages only.
             if (!includeError || !includeSuccess)
@@ -71,10 +71,10 @@ namespace Zennotec.Projects.Lumberjack2.Client.Data
                 }
             }
 
-            // No filter at all means a full scan.
+            // No filter at all means a full scan of the _id index.
             if (query == null)
             {
-                query = Query.All();
+                query = Query.GTE("_id", BsonValue.MinValue);
             }
 
             lock (this.m_Lock)

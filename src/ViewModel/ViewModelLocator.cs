@@ -1,6 +1,6 @@
 namespace Zennotec.Projects.Lumberjack2.Client.ViewModel
 {
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
 
     using Zennotec.Projects.Lumberjack2.Client.Infrastructure;
 

@@ -34,7 +34,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Analysis.MessageAspectAnalyzers
             return analysis;
         }
 
-        private readonly CodeColorizer m_Colorizer = new CodeColorizer();
+        private readonly HtmlFormatter m_Colorizer = new HtmlFormatter();
 
         private string Format(string raw)
         {
@@ -46,8 +46,8 @@ namespace Zennotec.Projects.Lumberjack2.Client.Analysis.MessageAspectAnalyzers
                 // The white background set by the colorizer is stripped so the view's own
                 // background shows through.
                 return m_Colorizer
-                    .Colorize(formatted, Languages.JavaScript)
-                    .Replace("background-color:White;", string.Empty);
+                    .GetHtmlString(formatted, Languages.JavaScript)
+                    .Replace("background-color:#FFFFFF;", string.Empty);
             }
             catch
             {

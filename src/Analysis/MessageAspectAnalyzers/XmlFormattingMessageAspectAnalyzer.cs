@@ -34,7 +34,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Analysis.MessageAspectAnalyzers
             return analysis;
         }
 
-        private readonly CodeColorizer m_Colorizer = new CodeColorizer();
+        private readonly HtmlFormatter m_Colorizer = new HtmlFormatter();
 
         private string Format(string raw)
         {
@@ -43,8 +43,8 @@ namespace Zennotec.Projects.Lumberjack2.Client.Analysis.MessageAspectAnalyzers
                 // Re-parsing and ToString re-indents the document whatever its original layout.
                 XDocument doc = XDocument.Parse(raw);
                 return m_Colorizer
-                    .Colorize(doc.ToString(), Languages.Xml)
-                    .Replace("background-color:White;", string.Empty);
+                    .GetHtmlString(doc.ToString(), Languages.Xml)
+                    .Replace("background-color:#FFFFFF;", string.Empty);
             }
             catch
             {
