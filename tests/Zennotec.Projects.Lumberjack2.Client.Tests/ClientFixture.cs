@@ -1,0 +1,122 @@
+namespace Zennotec.Projects.Lumberjack2.Client.Tests
+{
+    using System;
+    using System.Buffers.Binary;
+    using System.Collections.Generic;
+    using System.ComponentModel.Composition;
+    using System.IO;
+    using System.Linq;
+    using System.Net.Sockets;
+    using System.Threading;
+
+    using ProtoBuf;
+
+    using Xunit;
+
+    using Zennotec.Projects.Lumberjack2.Client.Analysis;
+    using Zennotec.Projects.Lumberjack2.Client.Data;
+    using Zennotec.Projects.Lumberjack2.Client.Infrastructure;
+    using Zennotec.Projects.Lumberjack2.Client.Listener;
+    using Zennotec.Projects.Lumberjack2.Client.Model;
+    using Zennotec.Projects.Lumberjack2.Shared;
+    using Zennotec.Projects.Lumberjack2.Shared.Contracts;
+
+    /// <summary>
+    /// The listener holds the port and LiteDB holds Lumberjack.db for the whole process, so one
+    /// factory, built as App builds it, serves every test; the hook's side is one connection.
+    /// </summary>
+    public sealed class ClientFixture : IDisposable
+    {
+        private readonly TcpClient m_Hook;
+
+        public ClientFixture()
+        {
+            // This assembly exports ExtensionAnalyzer: dropped into Extensions, it is an extension.
+            Directory.CreateDirectory("Extensions");
+            File.Copy(typeof(ClientFixture).Assembly.Location, Path.Combine("Extensions", "TestExtension.dll"), true);
+
+            Factory = new ObjectFactory();
+            Listener = Factory.GetInstance<IWcfEventListener>();
+            Repository = Factory.GetInstance<IMessageRepository>();
+            Repository.Clear();
+
+            // The listener opens its port on its own thread.
+            for (int attempt = 0; m_Hook == null; attempt++)
+            {
+                try
+                {
+                    m_Hook = new TcpClient(Globals.DefaultClientHost, Globals.DefaultClientPort);
+                }
+                catch (SocketException) when (attempt < 50)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        internal IObjectFactory Factory { get; }
+
+        internal IWcfEventListener Listener { get; }
+
+        internal IMessageRepository Repository { get; }
+
+        /// <summary>
+        /// Writes one frame as the hook does: a 4-byte little-endian length, then the package.
+        /// </summary>
+        internal void Send(Package package)
+        {
+            var body = new MemoryStream();
+            Serializer.Serialize(body, package);
+            var frame = new byte[4 + body.Length];
+            BinaryPrimitives.WriteInt32LittleEndian(frame, (int)body.Length);
+            body.ToArray().CopyTo(frame, 4);
+            m_Hook.GetStream().Write(frame, 0, frame.Length);
+        }
+
+        internal static Package Package(string source, string url, string request, string response, Dictionary<string, string> metadata = null)
+        {
+            return new Package { Source = source, Url = url, Request = request, Response = response, TimeStamp = DateTime.UtcNow, Duration = 1234, Metadata = metadata };
+        }
+
+        /// <summary>
+        /// Waits until the store holds this many messages of the source.
+        /// </summary>
+        internal Message[] WaitForStored(string source, int count)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                var stored = Repository.QueryBy(new Dictionary<string, string> { ["Source"] = source }, true, true, null, null);
+                if (stored.Length >= count || attempt == 100)
+                {
+                    return stored;
+                }
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            m_Hook.Dispose();
+            Factory.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Client")]
+    public class ClientCollection : ICollectionFixture<ClientFixture>
+    {
+    }
+
+    /// <summary>
+    /// An extension analyzer: marks what it saw so a test can tell it took part.
+    /// </summary>
+    [Export(typeof(IMessageAspectAnalyzer))]
+    public class ExtensionAnalyzer : IMessageAspectAnalyzer
+    {
+        public bool IsTransient => false;
+
+        public IDictionary<string, string> Analyze(Message message)
+        {
+            return new Dictionary<string, string> { ["Extension.Seen"] = message.Source };
+        }
+    }
+}
