@@ -84,15 +84,16 @@ namespace Zennotec.Projects.Lumberjack2.Client.Data
                 // held.
                 IEnumerable<Message> result = messages.Find(query).OrderBy(msg => msg.Timestamp).ToArray();
 
-                // Add additional predicates that are not supported by the query.
+                // Add additional predicates that are not supported by the query. An empty part is
+                // stored as null and matches no text.
                 if (predicates.ContainsKey("Request"))
                 {
-                    result = result.Where(m => m.Request.IndexOf(predicates["Request"], StringComparison.OrdinalIgnoreCase) != -1);
+                    result = result.Where(m => m.Request?.IndexOf(predicates["Request"], StringComparison.OrdinalIgnoreCase) >= 0);
                 }
 
                 if (predicates.ContainsKey("Response"))
                 {
-                    result = result.Where(m => m.Response.IndexOf(predicates["Response"], StringComparison.OrdinalIgnoreCase) != -1);
+                    result = result.Where(m => m.Response?.IndexOf(predicates["Response"], StringComparison.OrdinalIgnoreCase) >= 0);
                 }
 
                 // Applies only when a key is given. The value is matched as an ordinal,
