@@ -96,7 +96,8 @@ namespace Zennotec.Projects.Lumberjack2.Client.Configuration
             }
         }
 
-        private string EffectiveConfigurationFileName => Environment.ExpandEnvironmentVariables(ConfigurationFile);
+        private string EffectiveConfigurationFileName =>
+            Environment.ExpandEnvironmentVariables(ConfigurationFile).Replace('\\', System.IO.Path.DirectorySeparatorChar);
 
         private XElement GetBehaviorExtensionsRoot(XDocument document)
         {
