@@ -175,6 +175,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.ViewModel
             // These literals must match the ones tested in SubmitQuery, or the reset no longer
             // stands for "no filter".
             this.Criteria.Status = "All";
+            this.Criteria.Source = "All";
             this.Criteria.MetadataKey = "N/A";
             this.Criteria.MetadataValue = string.Empty;
         }
