@@ -31,35 +31,27 @@ namespace Zennotec.Projects.Lumberjack2.Client.Tests
         public void CollectedFramesAreAnalysedAndStored()
         {
             string source = "capture-" + Guid.NewGuid();
-            m_Client.Listener.IsCollecting = true;
-            try
-            {
-                m_Client.Send(ClientFixture.Package(source, null, SoapRequest, SoapFault));
-                m_Client.Send(ClientFixture.Package(source, "http://shop/api/orders/7", string.Empty, "{\"error\":\"missing\"}",
+            Message[] stored = m_Client.Capture(
+                source,
+                ClientFixture.Package(source, null, SoapRequest, SoapFault),
+                ClientFixture.Package(source, "http://shop/api/orders/7", string.Empty, "{\"error\":\"missing\"}",
                     new Dictionary<string, string> { [MetadataKeys.HttpResponseCode] = "404" }));
 
-                Message[] stored = m_Client.WaitForStored(source, 2);
+            Assert.Equal(2, stored.Length);
+            Message soap = stored.Single(m => m.RequestFormat == MessagePartFormat.Xml);
+            Assert.Equal("urn:Orders/Place", soap.UrlOrAction);
+            Assert.True(soap.IsError);
+            Assert.Equal(MessagePartFormat.Xml, soap.ResponseFormat);
+            Assert.DoesNotContain(MetadataKeys.SoapAction, soap.Metadata.Keys);
+            Assert.DoesNotContain(MetadataKeys.IsError, soap.Metadata.Keys);
+            // Transient formatting is shown, never stored.
+            Assert.DoesNotContain(MetadataKeys.FormattedRequest, soap.Metadata.Keys);
 
-                Assert.Equal(2, stored.Length);
-                Message soap = stored.Single(m => m.RequestFormat == MessagePartFormat.Xml);
-                Assert.Equal("urn:Orders/Place", soap.UrlOrAction);
-                Assert.True(soap.IsError);
-                Assert.Equal(MessagePartFormat.Xml, soap.ResponseFormat);
-                Assert.DoesNotContain(MetadataKeys.SoapAction, soap.Metadata.Keys);
-                Assert.DoesNotContain(MetadataKeys.IsError, soap.Metadata.Keys);
-                // Transient formatting is shown, never stored.
-                Assert.DoesNotContain(MetadataKeys.FormattedRequest, soap.Metadata.Keys);
-
-                Message rest = stored.Single(m => m.RequestFormat == MessagePartFormat.Empty);
-                Assert.Equal("http://shop/api/orders/7", rest.UrlOrAction);
-                Assert.True(rest.IsError);
-                Assert.Equal(MessagePartFormat.Json, rest.ResponseFormat);
-                Assert.Equal(1234, rest.Duration);
-            }
-            finally
-            {
-                m_Client.Listener.IsCollecting = false;
-            }
+            Message rest = stored.Single(m => m.RequestFormat == MessagePartFormat.Empty);
+            Assert.Equal("http://shop/api/orders/7", rest.UrlOrAction);
+            Assert.True(rest.IsError);
+            Assert.Equal(MessagePartFormat.Json, rest.ResponseFormat);
+            Assert.Equal(1234, rest.Duration);
         }
 
         [Fact]
@@ -70,34 +62,19 @@ namespace Zennotec.Projects.Lumberjack2.Client.Tests
             // The listener polls its connection once a second; the frame must be read before the switch.
             Thread.Sleep(2500);
 
-            m_Client.Listener.IsCollecting = true;
-            try
-            {
-                m_Client.Send(ClientFixture.Package(source, "http://shop/kept", "{}", "{}"));
-                // Frames of one connection are stored in order: the first would be found first.
-                Assert.Equal("http://shop/kept", Assert.Single(m_Client.WaitForStored(source, 1)).UrlOrAction);
-            }
-            finally
-            {
-                m_Client.Listener.IsCollecting = false;
-            }
+            // Frames of one connection are stored in order: the first would be found first.
+            Message stored = Assert.Single(m_Client.Capture(source, ClientFixture.Package(source, "http://shop/kept", "{}", "{}")));
+
+            Assert.Equal("http://shop/kept", stored.UrlOrAction);
         }
 
         [Fact]
         public void ExtensionAnalyzersTakePart()
         {
             string source = "extension-" + Guid.NewGuid();
-            m_Client.Listener.IsCollecting = true;
-            try
-            {
-                m_Client.Send(ClientFixture.Package(source, "http://shop/api", "{}", "{}"));
+            Message stored = Assert.Single(m_Client.Capture(source, ClientFixture.Package(source, "http://shop/api", "{}", "{}")));
 
-                Assert.Equal(source, Assert.Single(m_Client.WaitForStored(source, 1)).Metadata["Extension.Seen"]);
-            }
-            finally
-            {
-                m_Client.Listener.IsCollecting = false;
-            }
+            Assert.Equal(source, stored.Metadata["Extension.Seen"]);
         }
     }
 }

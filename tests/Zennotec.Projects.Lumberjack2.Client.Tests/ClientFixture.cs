@@ -9,6 +9,8 @@ namespace Zennotec.Projects.Lumberjack2.Client.Tests
     using System.Net.Sockets;
     using System.Threading;
 
+    using GalaSoft.MvvmLight.Messaging;
+
     using ProtoBuf;
 
     using Xunit;
@@ -79,19 +81,48 @@ namespace Zennotec.Projects.Lumberjack2.Client.Tests
         }
 
         /// <summary>
+        /// Sends the frames with the listener collecting and waits until they are stored.
+        /// </summary>
+        internal Message[] Capture(string source, params Package[] packages)
+        {
+            Listener.IsCollecting = true;
+            try
+            {
+                Array.ForEach(packages, Send);
+                return WaitForStored(source, packages.Length);
+            }
+            finally
+            {
+                Listener.IsCollecting = false;
+            }
+        }
+
+        /// <summary>
         /// Waits until the store holds this many messages of the source.
         /// </summary>
         internal Message[] WaitForStored(string source, int count)
         {
-            for (int attempt = 0; ; attempt++)
+            Message[] stored = null;
+            Wait(() => (stored = Repository.QueryBy(new Dictionary<string, string> { ["Source"] = source }, true, true, null, null)).Length >= count);
+            return stored;
+        }
+
+        internal static void Wait(Func<bool> condition)
+        {
+            for (int attempt = 0; !condition() && attempt < 100; attempt++)
             {
-                var stored = Repository.QueryBy(new Dictionary<string, string> { ["Source"] = source }, true, true, null, null);
-                if (stored.Length >= count || attempt == 100)
-                {
-                    return stored;
-                }
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>
+        /// Collects what the messenger sends of one kind of event.
+        /// </summary>
+        internal static List<TEvent> Listen<TEvent>()
+        {
+            var seen = new List<TEvent>();
+            Messenger.Default.Register<TEvent>(seen, seen.Add, true);
+            return seen;
         }
 
         public void Dispose()
