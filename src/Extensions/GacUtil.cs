@@ -17,7 +17,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Extensions
         /// </summary>
         public static bool IsAssemblyInGAC(string assemblyName)
         {
-            string cacheRoot = Path.Combine(Environment.GetEnvironmentVariable("windir") ?? string.Empty, "Microsoft.NET", "assembly");
+            string cacheRoot = Path.Combine(Environment.GetEnvironmentVariable("windir"), "Microsoft.NET", "assembly");
             return s_CacheFolders
                 .Select(folder => Path.Combine(cacheRoot, folder, assemblyName))
                 .Where(Directory.Exists)
