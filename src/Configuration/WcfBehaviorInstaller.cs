@@ -108,7 +108,20 @@ namespace Zennotec.Projects.Lumberjack2.Client.Configuration
 
         private XElement GetCommonServiceBehaviorsRoot(XDocument document)
         {
-            return document.Root.Element("system.serviceModel").Element("commonBehaviors").Element("serviceBehaviors");
+            // A stock file has no commonBehaviors section, so the missing levels are added.
+            return GetOrAddElement(GetOrAddElement(document.Root.Element("system.serviceModel"), "commonBehaviors"), "serviceBehaviors");
+        }
+
+        private static XElement GetOrAddElement(XElement parent, string name)
+        {
+            var element = parent.Element(name);
+            if (element == null)
+            {
+                element = new XElement(name);
+                parent.Add(element);
+            }
+
+            return element;
         }
     }
 }

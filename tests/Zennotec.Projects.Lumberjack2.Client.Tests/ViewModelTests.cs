@@ -172,9 +172,8 @@ namespace Zennotec.Projects.Lumberjack2.Client.Tests
             string windir = Path.Combine(Path.GetTempPath(), "windir-" + Guid.NewGuid());
             string config = Path.Combine(windir, "Microsoft.NET", "Framework64", "v4.0.30319", "Config", "machine.config");
             Directory.CreateDirectory(Path.GetDirectoryName(config));
-            File.WriteAllText(config,
-                "<configuration><system.serviceModel><extensions><behaviorExtensions /></extensions>" +
-                "<commonBehaviors><serviceBehaviors /></commonBehaviors></system.serviceModel></configuration>");
+            // A stock machine.config has no commonBehaviors section: installing adds it.
+            File.WriteAllText(config, "<configuration><system.serviceModel><extensions><behaviorExtensions /></extensions></system.serviceModel></configuration>");
             string previous = Environment.GetEnvironmentVariable("windir");
             Environment.SetEnvironmentVariable("windir", windir);
             try
