@@ -81,6 +81,8 @@ namespace Zennotec.Projects.Lumberjack2.Client.Listener
                     // NOP
                 }
             }
+
+            tcpListener.Stop();
         }
 
         /// <summary>
@@ -100,7 +102,16 @@ namespace Zennotec.Projects.Lumberjack2.Client.Listener
                         try
                         {
                             byte[] lengthBuffer = new byte[4];
-                            networkStream.Read(lengthBuffer, 0, lengthBuffer.Length);
+                            int lengthRead = 0;
+                            while (lengthRead < lengthBuffer.Length)
+                            {
+                                int read = networkStream.Read(lengthBuffer, lengthRead, lengthBuffer.Length - lengthRead);
+                                if (read == 0)
+                                {
+                                    throw new EndOfStreamException();
+                                }
+                                lengthRead += read;
+                            }
                             // The length is read in the machine's byte order; on a little-endian
                             // host bytes 10 00 00 00 give 16.
                             int length = BitConverter.ToInt32(lengthBuffer, 0);
@@ -140,7 +151,14 @@ namespace Zennotec.Projects.Lumberjack2.Client.Listener
                         }
                         catch (Exception)
                         {
+                            // The framing can no longer be trusted, so the connection is dropped.
+                            break;
                         }
+                    }
+                    else if (client.Client.Poll(0, SelectMode.SelectRead) && client.Available == 0)
+                    {
+                        // Readable with nothing to read: the sender closed its side.
+                        break;
                     }
                     else
                     {

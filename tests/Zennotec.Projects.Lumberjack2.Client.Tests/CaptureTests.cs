@@ -3,6 +3,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Tests
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Net.Sockets;
     using System.Threading;
 
     using Xunit;
@@ -52,6 +53,35 @@ namespace Zennotec.Projects.Lumberjack2.Client.Tests
             Assert.True(rest.IsError);
             Assert.Equal(MessagePartFormat.Json, rest.ResponseFormat);
             Assert.Equal(1234, rest.Duration);
+        }
+
+        [Fact]
+        public void AFrameSentInPiecesIsStoredAndAClosedConnectionIsReleased()
+        {
+            string source = "pieces-" + Guid.NewGuid();
+            byte[] frame = ClientFixture.Frame(ClientFixture.Package(source, "http://shop/pieces", "{}", "{}"));
+            m_Client.Listener.IsCollecting = true;
+            try
+            {
+                using (var hook = new TcpClient(Globals.DefaultClientHost, Globals.DefaultClientPort))
+                {
+                    NetworkStream stream = hook.GetStream();
+                    stream.Write(frame, 0, 1);
+                    // The listener polls once a second, so it finds the first byte of the length alone.
+                    Thread.Sleep(1500);
+                    stream.Write(frame, 1, frame.Length - 1);
+                    hook.Client.Shutdown(SocketShutdown.Send);
+
+                    Assert.Equal("http://shop/pieces", Assert.Single(m_Client.WaitForStored(source, 1)).UrlOrAction);
+                    // Once the hook has closed its side, the client closes the connection too.
+                    stream.ReadTimeout = 5000;
+                    Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+                }
+            }
+            finally
+            {
+                m_Client.Listener.IsCollecting = false;
+            }
         }
 
         [Fact]

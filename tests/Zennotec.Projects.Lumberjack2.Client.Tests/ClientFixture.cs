@@ -67,12 +67,18 @@ namespace Zennotec.Projects.Lumberjack2.Client.Tests
         /// </summary>
         internal void Send(Package package)
         {
+            byte[] frame = Frame(package);
+            m_Hook.GetStream().Write(frame, 0, frame.Length);
+        }
+
+        internal static byte[] Frame(Package package)
+        {
             var body = new MemoryStream();
             Serializer.Serialize(body, package);
             var frame = new byte[4 + body.Length];
             BinaryPrimitives.WriteInt32LittleEndian(frame, (int)body.Length);
             body.ToArray().CopyTo(frame, 4);
-            m_Hook.GetStream().Write(frame, 0, frame.Length);
+            return frame;
         }
 
         internal static Package Package(string source, string url, string request, string response, Dictionary<string, string> metadata = null)
