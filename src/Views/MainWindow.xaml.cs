@@ -23,6 +23,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Views
         {
             // Unregistering lets the messenger drop this window once it closes.
             Messenger.Default.Unregister(this);
+            base.OnClosed(e);
         }
 
         private void UpdateMessageContents(MessageContentsUpdatedEvent messageContentsUpdatedEvent)
