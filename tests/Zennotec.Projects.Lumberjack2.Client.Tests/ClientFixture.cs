@@ -25,7 +25,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Tests
 
     /// <summary>
     /// The listener holds the port and LiteDB holds Lumberjack.db for the whole process, so one
-    /// factory, built as App builds it, serves every test; the hook's side is one connection.
+    /// factory, built as App builds it, serves every test; one shared connection stands for the hook.
     /// </summary>
     public sealed class ClientFixture : IDisposable
     {
