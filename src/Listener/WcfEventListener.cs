@@ -3,13 +3,13 @@ namespace Zennotec.Projects.Lumberjack2.Client.Listener
     using System;
     using System.ComponentModel.Composition;
     using System.IO;
-    using System.Net;
     using System.Net.Sockets;
     using System.Threading;
     using System.Threading.Tasks;
 
     using ProtoBuf;
 
+    using Shared;
     using Shared.Contracts;
 
     /// <summary>
@@ -56,7 +56,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Listener
             CancellationToken cancellationToken = (CancellationToken)cancellation;
 
             // Binding to loopback only takes connections from this machine.
-            TcpListener tcpListener = new TcpListener(IPAddress.Loopback, 8082);
+            TcpListener tcpListener = new TcpListener(Globals.DefaultClientBindingAddress, Globals.DefaultClientPort);
             tcpListener.Start();
 
             while (!cancellationToken.IsCancellationRequested)
