@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Xml.Linq;
+using MetadataKeys = Zennotec.Projects.Lumberjack2.Shared.MetadataKeys;
 
 namespace Zennotec.Projects.Lumberjack2.Client.Analysis
 {
@@ -47,22 +48,22 @@ namespace Zennotec.Projects.Lumberjack2.Client.Analysis
                 }
             }
             // if we got a soap action, move it into the message
-            if (message.Metadata.ContainsKey("Global.SoapAction") &&
+            if (message.Metadata.ContainsKey(MetadataKeys.SoapAction) &&
                 string.IsNullOrEmpty(message.UrlOrAction))
             {
                 // The action only fills an empty address, and the key is removed either way only
                 // when it is copied across.
-                message.UrlOrAction = message.Metadata["Global.SoapAction"];
-                message.Metadata.Remove("Global.SoapAction");
+                message.UrlOrAction = message.Metadata[MetadataKeys.SoapAction];
+                message.Metadata.Remove(MetadataKeys.SoapAction);
             }
             // if any part of the message analysis indicates an error
             // then take that across to the message
-            if (message.Metadata.ContainsKey("Global.Error"))
+            if (message.Metadata.ContainsKey(MetadataKeys.IsError))
             {
                 // The error flag becomes a property and leaves the metadata, so any analyzer
                 // reporting it marks the whole message as failed.
                 message.IsError = true;
-                message.Metadata.Remove("Global.Error");
+                message.Metadata.Remove(MetadataKeys.IsError);
             }
         }
 

@@ -11,6 +11,8 @@ namespace Zennotec.Projects.Lumberjack2.Client.Formatting
     using Zennotec.Projects.Lumberjack2.Client.Analysis;
     using Zennotec.Projects.Lumberjack2.Client.Model;
 
+    using MetadataKeys = Zennotec.Projects.Lumberjack2.Shared.MetadataKeys;
+
     /// <summary>
     /// Shared part: the template is compiled once in the constructor and reused for every message.
     /// </summary>
@@ -47,11 +49,11 @@ namespace Zennotec.Projects.Lumberjack2.Client.Formatting
             // example, "Http.RequestHeaders" lands in RequestMetadata.
             var requestMetadata =
                 analyzed.Metadata
-                    .Where(d => d.Key.StartsWith("Http.Request"))
+                    .Where(d => d.Key.StartsWith(MetadataKeys.HttpRequestPrefix))
                     .ToDictionary(d => d.Key, d => d.Value);
             var responseMetadata =
                 analyzed.Metadata
-                    .Where(d => d.Key.StartsWith("Http.Response"))
+                    .Where(d => d.Key.StartsWith(MetadataKeys.HttpResponsePrefix))
                     .ToDictionary(d => d.Key, d => d.Value);
             var otherMetadata =
                 analyzed.Metadata
@@ -60,8 +62,8 @@ namespace Zennotec.Projects.Lumberjack2.Client.Formatting
 
             // Both keys are read with the indexer, so the analyzed metadata must contain them or
             // KeyNotFoundException is thrown.
-            var formattedRequest = analyzed.Metadata["Global.FormattedRequest"];
-            var formattedResponse = analyzed.Metadata["Global.FormattedResponse"];
+            var formattedRequest = analyzed.Metadata[MetadataKeys.FormattedRequest];
+            var formattedResponse = analyzed.Metadata[MetadataKeys.FormattedResponse];
 
             return this.m_Template(new
             {
@@ -90,10 +92,10 @@ namespace Zennotec.Projects.Lumberjack2.Client.Formatting
         /// </summary>
         private bool IsOtherMetadata(string key)
         {
-            return key != "Global.FormattedRequest" &&
-                   key != "Global.FormattedResponse" &&
-                   !key.StartsWith("Http.Request") &&
-                   !key.StartsWith("Http.Response");
+            return key != MetadataKeys.FormattedRequest &&
+                   key != MetadataKeys.FormattedResponse &&
+                   !key.StartsWith(MetadataKeys.HttpRequestPrefix) &&
+                   !key.StartsWith(MetadataKeys.HttpResponsePrefix);
         }
     }
 }

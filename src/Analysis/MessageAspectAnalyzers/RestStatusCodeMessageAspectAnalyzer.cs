@@ -20,8 +20,8 @@ namespace Zennotec.Projects.Lumberjack2.Client.Analysis.MessageAspectAnalyzers
         {
             var analysis = new Dictionary<string, string>();
             // flag http errors as errors
-            if (message.Metadata.ContainsKey(Shared.MetadataKeys.HttpResponseCode) &&
-                message.Metadata[Shared.MetadataKeys.HttpResponseCode][0] > '3')
+            if (message.Metadata.ContainsKey(MetadataKeys.HttpResponseCode) &&
+                message.Metadata[MetadataKeys.HttpResponseCode][0] > '3')
             {
                 analysis[MetadataKeys.IsError] = "true";
             }
