@@ -143,7 +143,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Model
         /// </summary>
         public object Clone()
         {
-            var message = new Message
+            return new Message
             {
                 Duration = this.Duration,
                 HttpVerb = this.HttpVerb,
@@ -158,8 +158,6 @@ namespace Zennotec.Projects.Lumberjack2.Client.Model
                 UrlOrAction = this.UrlOrAction,
                 IsError = this.IsError
             };
-
-            return message;
         }
 
         private Dictionary<string, string> GetMetadata(Dictionary<string, string> packageMetadata)
@@ -171,8 +169,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.Model
 
             // ToDictionary uses the default comparer, so any custom key comparer on the package
             // dictionary is not carried over.
-            return packageMetadata.Select(kv => new KeyValuePair<string, string>(kv.Key, kv.Value))
-                .ToDictionary(kv => kv.Key, kv => kv.Value);
+            return packageMetadata.ToDictionary(kv => kv.Key, kv => kv.Value);
         }
     }
 }

@@ -48,7 +48,7 @@ namespace Zennotec.Projects.Lumberjack2.Client.ViewModel
         /// <summary>
         /// Initializes a new instance of the <see cref="SearchCriteria"/> class.
         /// </summary>
-        /// <param name="messageRepository">The message messageRepository.</param>
+        /// <param name="messageRepository">The message repository.</param>
         public SearchCriteria(IMessageRepository messageRepository)
         {
             this.m_MessageRepository = messageRepository;
